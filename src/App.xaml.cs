@@ -16,6 +16,7 @@ namespace QuaviNo
         /// </summary>
         private async void Application_Startup(object sender, StartupEventArgs e)
         {
+            Log.Logger = new LoggerConfiguration().WriteTo.File(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CMUtilities.log")).CreateLogger();
             SharedData sharedData = SharedData.Instance;
 
             // Normal mode

@@ -63,6 +63,7 @@ namespace QuaviNo
             SharedData sd = SharedData.Instance;
             // Setting the index here fires ServerChanged before the control is loaded; the
             // IsLoaded guard there keeps this from writing the ID back.
+            ServerDropdown.ItemsSource = sd.downloadServers;
             ServerDropdown.SelectedIndex = sd.serverID;
 
             string[] args = Environment.GetCommandLineArgs();

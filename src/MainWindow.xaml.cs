@@ -219,12 +219,14 @@ namespace QuaviNo
                 global::QuaviNo.Properties.Settings.Default.email = EmailTextField.Text;
                 global::QuaviNo.Properties.Settings.Default.password = EncryptPlainTextToCipherText(GetPassword());
                 global::QuaviNo.Properties.Settings.Default.device_name = ComputerNameTextField.Text;
+                global::QuaviNo.Properties.Settings.Default.remember = true;
             }
             else
             {
                 global::QuaviNo.Properties.Settings.Default.email = "";
                 global::QuaviNo.Properties.Settings.Default.password = "";
                 global::QuaviNo.Properties.Settings.Default.device_name = "";
+                global::QuaviNo.Properties.Settings.Default.remember = false;
             }
             Settings.Default.Save();
 

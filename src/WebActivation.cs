@@ -1176,11 +1176,12 @@ namespace QuaviNo {
 		internal HttpStatusCode PostWebRequest(ref String pResponseString) {
 			String postData = GetPostString();
 			byte[] bytes = Encoding.UTF8.GetBytes(postData);
-			String targetPost = "https://www.activation-service.example/Activate/Login";
+			String server = Properties.Settings.Default.activation_server;
+			String targetPost = server + "/Activate/Login";
 			// Only file-based activation uses the legacy endpoint. Login, pulse and deactivation
 			// all post to the login endpoint.
 			if ( currentEvent == CurrentEvent.ACTIVATION ) {
-				targetPost = "https://www.activation-service.example/_Activate.aspx";
+				targetPost = server + "/_Activate.aspx";
 			}
 
 			try {
