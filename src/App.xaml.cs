@@ -61,6 +61,15 @@ namespace QuaviNo
                     return;
                 }
 
+                // Pulse reads four arguments and the other modes five; a shorter launch ends
+                // with exit code -1, as an unknown mode word does.
+                if (e.Args.Length < (modeString.Equals("PULSE", StringComparison.Ordinal) ? 4 : 5))
+                {
+                    Log.CloseAndFlush();
+                    Current.Shutdown(-1);
+                    return;
+                }
+
                 // Pulse or other registration modes
                 WebActivation wa = WebActivation.Instance;
                 if (modeString.Equals("PULSE", StringComparison.Ordinal))
@@ -72,12 +81,11 @@ namespace QuaviNo
                     wa.pulseFileName = e.Args[1];
                     wa.softwareTag = e.Args[2];
                     wa.softwareVersion = e.Args[3];
-                    // More than four arguments means both bundle values are expected, so exactly
-                    // five arguments would read past the end of the array.
+                    // A bundle tag given without its version gets version 1.0.
                     if (e.Args.Length > 4)
                     {
                         wa.bundleTag = e.Args[4];
-                        wa.bundleVersion = e.Args[5];
+                        wa.bundleVersion = e.Args.Length > 5 ? e.Args[5] : "1.0";
                     }
                     else
                     {
@@ -115,8 +123,9 @@ namespace QuaviNo
                         Current.Shutdown(-1);
                         return;
                     }
-                    // These modes need at least five arguments, and three or four arguments throw
-                    // here. A sixth argument also needs a seventh, and an eighth needs a ninth.
+                    // These modes have at least five arguments, checked above. A bundle tag given
+                    // without its version gets version 1.0, and an alt platform tag given without
+                    // an alt software tag keeps the primary software tag.
                     wa.platformTag = e.Args[1];
                     wa.platformVersion = e.Args[2];
                     wa.softwareTag = e.Args[3];
@@ -124,7 +133,7 @@ namespace QuaviNo
                     if (e.Args.Length > 5)
                     {
                         wa.bundleTag = e.Args[5];
-                        wa.bundleVersion = e.Args[6];
+                        wa.bundleVersion = e.Args.Length > 6 ? e.Args[6] : "1.0";
                     }
                     else
                     {
@@ -134,7 +143,7 @@ namespace QuaviNo
                     if (e.Args.Length > 7)
                     {
                         wa.altPlatformTag = e.Args[7];
-                        wa.altSoftwareTag = e.Args[8];
+                        wa.altSoftwareTag = e.Args.Length > 8 ? e.Args[8] : wa.softwareTag;
                     }
                     else
                     {

@@ -141,7 +141,8 @@ namespace QuaviNo
 
         private void Header_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            DragMove();
+            if (e.ChangedButton == MouseButton.Left)
+                DragMove();
         }
 
         private void Done_Click(object sender, RoutedEventArgs e)

@@ -47,7 +47,8 @@ namespace QuaviNo
 
         public void DragWindow(object sender, MouseButtonEventArgs args)
         {
-            DragMove();
+            if (args.ChangedButton == MouseButton.Left)
+                DragMove();
         }
 
         private void Close_Click(object sender, RoutedEventArgs e)

@@ -29,8 +29,10 @@ namespace QuaviNo
 
             Topmost = true; // Ensure the window stays on top
             // Constructors cannot await, so the WebView2 setup runs on after construction and the
-            // page is loaded later by the completion handler.
-            InitializeWebViewAsync(); // set the webView method
+            // page is loaded later by the completion handler. A setup that throws is shown like a
+            // failed initialization.
+            InitializeWebViewAsync().ContinueWith(t => { if (t.IsFaulted) MessageBox.Show($"Failed to initialize WebView2: {t.Exception.InnerException}"); },
+                TaskScheduler.FromCurrentSynchronizationContext()); // set the webView method
         }
 
 
@@ -42,7 +44,7 @@ namespace QuaviNo
             // data.
             string userDataFolder = Path.Combine(tempPath, "WebView2UserData");
 
-            var options = new CoreWebView2EnvironmentOptions(userDataFolder);
+            var options = new CoreWebView2EnvironmentOptions();
             var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder, options);
 
             // Subscribe before EnsureCoreWebView2Async so the completion event cannot fire before
@@ -135,12 +137,13 @@ namespace QuaviNo
         }
 
         // we want the window to drag from the border of the window and so to do this
-        // we had to use the MouseLeftButtonDown.
+        // we handle MouseDown for the left mouse button only.
         private void DragWindow(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             // DragMove works only while the left mouse button is held, but MouseDown fires for any
-            // button.
-            DragMove(); // This allows the window to be dragged around the screen
+            // button, so the other buttons are ignored.
+            if (e.ChangedButton == System.Windows.Input.MouseButton.Left)
+                DragMove(); // This allows the window to be dragged around the screen
         }
 
         // Click to Close the Popup Notification window
