@@ -41,18 +41,18 @@ namespace QuaviNo
             {
                 case SharedData.AppMode.REGISTRATION:
                     
-                    if (global::QuaviNo.Properties.Settings.Default.remember)
+                    if (Settings.Default.remember)
                     {
-                        EmailTextField.Text = global::QuaviNo.Properties.Settings.Default.email;
+                        EmailTextField.Text = Settings.Default.email;
                         try
                         {
-                            PasswordTextField.Password = DecryptCipherTextToPlainText(global::QuaviNo.Properties.Settings.Default.password);
+                            PasswordTextField.Password = DecryptCipherTextToPlainText(Settings.Default.password);
                         }
                         catch (System.Exception e)
                         {
                         }
-                        var storedName = global::QuaviNo.Properties.Settings.Default.device_name;
-                        ComputerNameTextField.Text = (storedName != "") ? (string)global::QuaviNo.Properties.Settings.Default.device_name : Dns.GetHostName();
+                        var storedName = Settings.Default.device_name;
+                        ComputerNameTextField.Text = (storedName != "") ? storedName : Dns.GetHostName();
                         RememberButton.IsChecked = true;
                     }
                     else
@@ -216,17 +216,17 @@ namespace QuaviNo
             }
             if (RememberButton.IsChecked == true)
             {
-                global::QuaviNo.Properties.Settings.Default.email = EmailTextField.Text;
-                global::QuaviNo.Properties.Settings.Default.password = EncryptPlainTextToCipherText(GetPassword());
-                global::QuaviNo.Properties.Settings.Default.device_name = ComputerNameTextField.Text;
-                global::QuaviNo.Properties.Settings.Default.remember = true;
+                Settings.Default.email = EmailTextField.Text;
+                Settings.Default.password = EncryptPlainTextToCipherText(GetPassword());
+                Settings.Default.device_name = ComputerNameTextField.Text;
+                Settings.Default.remember = true;
             }
             else
             {
-                global::QuaviNo.Properties.Settings.Default.email = "";
-                global::QuaviNo.Properties.Settings.Default.password = "";
-                global::QuaviNo.Properties.Settings.Default.device_name = "";
-                global::QuaviNo.Properties.Settings.Default.remember = false;
+                Settings.Default.email = "";
+                Settings.Default.password = "";
+                Settings.Default.device_name = "";
+                Settings.Default.remember = false;
             }
             Settings.Default.Save();
 
