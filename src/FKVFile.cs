@@ -128,7 +128,7 @@ namespace QuaviNo
             file.key = WebActivation.GetXmlElementContents("key", fileContents);
 
             // LOCK DETERMINATION
-            file.locked = (file.macAddresses.Length > 6) ? true : false;
+            file.locked = file.macAddresses.Length > 6;
 
             // fill in software id based on software tag
             // returned from the activation server

@@ -22,8 +22,7 @@ namespace QuaviNo
 
             SharedData shared = SharedData.Instance;
 
-            PopupHeading = shared.pluginName;
-                PopupHeading = PopupHeading + " Notification";
+            PopupHeading = shared.pluginName + " Notification";
 
             InitializeComponent();
 
