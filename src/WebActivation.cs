@@ -172,8 +172,7 @@ namespace QuaviNo {
 		}
 
 		public string GetUserAddons() {
-			string acod = (currentFkv.addons != null) ? currentFkv.addons.Replace("|", ", ") : "None";
-			return acod;
+			return (currentFkv.addons != null) ? currentFkv.addons.Replace("|", ", ") : "None";
 		}
 
 		internal void LoginRegister() {
@@ -910,7 +909,7 @@ namespace QuaviNo {
 		/// case-insensitively anywhere in the text, so "Title" can also match the end of a longer
 		/// attribute name.
 		/// </summary>
-		internal static String? GetXmlComponent(String elemName, String xml) {
+		internal static String GetXmlComponent(String elemName, String xml) {
 			String elemEndTag = "\"";
 			String elemStartTag = elemName + "=\"";
 
