@@ -107,10 +107,10 @@ namespace QuaviNo
                 {
                     Thread.CurrentThread.IsBackground = true;
                     Thread.Sleep(1600);
-                    Dispatcher.Invoke(new System.Action(() =>
+                    Dispatcher.Invoke(() =>
                     {
                         DownloadFailed("Failed due to bad instructions from plugin");
-                    }));
+                    });
                 });
                 failedThread.Start();
                 return;
@@ -155,18 +155,18 @@ namespace QuaviNo
                 Thread clickDownThread = new Thread(() =>
                 {
                     Thread.CurrentThread.IsBackground = true;
-                    Dispatcher.Invoke(new System.Action(() =>
+                    Dispatcher.Invoke(() =>
                     {
                         downloadCanceled = true;
                         wheelMode = WheelMode.Failed;
                         UpdateWheelState();
-                    }));
+                    });
                     Thread.Sleep(400);
-                    Dispatcher.Invoke(new System.Action(() =>
+                    Dispatcher.Invoke(() =>
                     {
                         Log.CloseAndFlush();
                         Application.Current.Shutdown();
-                    }));
+                    });
                 });
                 clickDownThread.Start();
             }
@@ -185,14 +185,14 @@ namespace QuaviNo
         private void DownloadComplete()
         {
             Log.Logger.Information("Download complete, enabling 'Done' button");
-            Dispatcher.Invoke(new System.Action(() =>
+            Dispatcher.Invoke(() =>
             {
                 DoneButton.IsEnabled = false;
                 DoneButton.Opacity = 0.5;
                 DoneButton.Content = "Cancel";
                 DoneButton.UpdateLayout();
                 DoneButton.InvalidateVisual();
-            }));
+            });
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace QuaviNo
         {
             Log.Logger.Information("Install complete, disabling 'Cancel' button");
             installComplete = true;
-            Dispatcher.Invoke(new System.Action(() =>
+            Dispatcher.Invoke(() =>
             {
                 DoneButton.IsEnabled = true;
                 DoneButton.Opacity = 1;
@@ -226,7 +226,7 @@ namespace QuaviNo
                     PackButton.Opacity = 0.5;
                     PackButton.UpdateLayout();
                 }
-            }));
+            });
         }
 
         /// <summary>
@@ -236,7 +236,7 @@ namespace QuaviNo
         private void DownloadFailed(string message)
         {
             Log.Logger.Information("Download failed, enabling 'Done' button");
-            Dispatcher.Invoke(new System.Action(() =>
+            Dispatcher.Invoke(() =>
             {
                 wheelMode = WheelMode.Failed;
                 UpdateWheelState();
@@ -254,7 +254,7 @@ namespace QuaviNo
                 failWindow.DownloadMode();
                 failWindow.setMessage(message);
                 failWindow.ShowDialog();
-            }));
+            });
         }
 
         /// <summary>
@@ -265,7 +265,7 @@ namespace QuaviNo
         {
             try
             {
-                Dispatcher.Invoke(new System.Action(() =>
+                Dispatcher.Invoke(() =>
                 {
                     // Once cancelled, late progress callbacks are dropped so they cannot redraw
                     // over the Failed state.
@@ -349,7 +349,7 @@ namespace QuaviNo
                         wheelMode = WheelMode.Downloading;
                         UpdateWheelState();
                     }
-                }));
+                });
             }
             catch (Exception ex)
             {

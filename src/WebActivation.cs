@@ -96,8 +96,8 @@ namespace QuaviNo {
 			mRegWorker = new BackgroundWorker();
 			mRegWorker.WorkerReportsProgress = false;
 			mRegWorker.WorkerSupportsCancellation = true;
-			mRegWorker.DoWork += new DoWorkEventHandler(mRegWorker_DoWork);
-			mRegWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(mRegWorker_RunWorkerCompleted);
+			mRegWorker.DoWork += mRegWorker_DoWork;
+			mRegWorker.RunWorkerCompleted += mRegWorker_RunWorkerCompleted;
 			purchaseId = "0";
 			pulseFileName = "";
 		}
